@@ -1,0 +1,35 @@
+using System.Reflection;
+using Serilog.Context;
+using FendeNor.Logging.Abstractions;
+using FendeNor.Logging.Extensions;
+using FendeNor.Logging.Provider;
+
+namespace FendeNor.Logging.Serilog;
+
+/// <summary>
+/// Same as SerilogContextExtensions.PushObject without a prefix, but takes its simple-type check
+/// from LoggerExtensions.
+/// </summary>
+public sealed class SerilogPropertyPusher : IPropertyPusher
+{
+    public IDisposable PushObject(object? obj)
+    {
+        if (obj == null)
+            return NoopDisposable.Instance;
+
+        if (LoggerExtensions.IsSimpleType(obj.GetType()))
+            return NoopDisposable.Instance;
+
+        var list = new List<IDisposable>();
+
+        // 2. 处理属性
+        foreach (var prop in obj.GetType().GetProperties())
+        {
+            var key = prop.Name;
+            var val = prop.GetValue(obj);
+            list.Add(LogContext.PushProperty(key, val, true));
+        }
+
+        return new CompositeDisposable(list);
+    }
+}
