@@ -152,6 +152,9 @@ internal class SerilogBootstrapper
                         .AddOtlpExporter(o => { ConfigureOtlpExporter(o, options); });
                     m.AddConsoleExporterIf(options.EnableConsole);
                 });
+
+            if (options.HeartbeatOptions.Enabled)
+                services.AddHostedService<OtelHeartbeatService>();
         }
 
         Log.Logger = loggerConfig.CreateLogger();
