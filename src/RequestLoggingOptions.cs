@@ -1,8 +1,8 @@
 namespace FendeNor.Logging;
 
 /// <summary>
-/// Paths are matched by case-insensitive prefix, so "/m" also skips "/metrics" and any other path
-/// starting with "/m".
+/// Paths are matched by whole segments, case-insensitive, so "/m" skips "/m" and "/m/x" but not
+/// "/metrics".
 /// </summary>
 public class RequestLoggingOptions
 {

@@ -34,12 +34,10 @@ public class RequestLoggingMiddleware
 
     public async Task InvokeAsync(HttpContext context)
     {
-        var path = context.Request.Path.Value ?? string.Empty;
-
         // 忽略的路径直接跳过日志记录
         if (_options.IgnoredPaths is { Count: > 0 })
             foreach (var ignoredPath in _options.IgnoredPaths)
-                if (path.StartsWith(ignoredPath, StringComparison.OrdinalIgnoreCase))
+                if (context.Request.Path.StartsWithSegments(ignoredPath, StringComparison.OrdinalIgnoreCase))
                 {
                     await _next(context);
                     return;
@@ -55,10 +53,10 @@ public class RequestLoggingMiddleware
         var isPost = context.Request.Method.Equals("POST", StringComparison.OrdinalIgnoreCase);
         var isGet = context.Request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase);
 
-        // Every non-GET request is logged, so LogPostRequestsAll only matters when the rate check
-        // would reject it. GETs are kept at GetRequestSamplingRate; with 0.1, about 1 in 10.
+        // Methods other than GET and POST are always logged, POSTs too when LogPostRequestsAll.
+        // The rest is kept at GetRequestSamplingRate; with 0.1, about 1 in 10.
         var logRequest = (isPost && _options.LogPostRequestsAll)
-                         || !isGet
+                         || (!isGet && !isPost)
                          || _random.NextDouble() < _options.GetRequestSamplingRate;
 
         string? requestBody = "-";
@@ -139,7 +137,7 @@ public class RequestLoggingMiddleware
                     responseText = "<未触发采样，流未被记录>";
                 }
 
-                var requestHeaders = string.Join(" | ", context.Request.Headers
+                var requestHeaders = !_options.LogHeader ? "-" : string.Join(" | ", context.Request.Headers
                     .Where(h => h.Value.Any()).Select(h =>
                         SensitiveHeaders.Contains(h.Key)
                             ? $"{h.Key}=***"

@@ -52,7 +52,8 @@ public static class SerilogContextExtensions
 }
 
 /// <summary>
-/// Disposes the items in list order. LogContext scopes are usually released in reverse order.
+/// Disposes the items in reverse order: each LogContext bookmark restores the stack as it was before
+/// its own push.
 /// </summary>
 internal sealed class CompositeDisposable : IDisposable
 {
@@ -65,7 +66,7 @@ internal sealed class CompositeDisposable : IDisposable
 
     public void Dispose()
     {
-        foreach (var d in _items)
+        foreach (var d in _items.Reverse())
             d.Dispose();
     }
 }
