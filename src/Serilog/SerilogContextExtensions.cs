@@ -7,9 +7,9 @@ namespace FendeNor.Logging.Serilog;
 public static class SerilogContextExtensions
 {
     /// <summary>
-    /// Pushes each public property as its own LogContext property, with destructuring on. A null or
-    /// simple value pushes nothing. A prefix is joined to the property name directly, with no
-    /// separator.
+    /// Pushes each public property, indexers aside, as its own LogContext property, with
+    /// destructuring on. A null or simple value pushes nothing. A prefix is joined to the property
+    /// name directly, with no separator.
     /// </summary>
     public static IDisposable PushObject(object? obj, string? prefix = null)
     {
@@ -24,7 +24,7 @@ public static class SerilogContextExtensions
         var list = new List<IDisposable>();
 
         // 2. 处理属性
-        foreach (var prop in obj.GetType().GetProperties())
+        foreach (var prop in obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
         {
             var key = prefix == null ? prop.Name : prefix + prop.Name;
             var val = prop.GetValue(obj);

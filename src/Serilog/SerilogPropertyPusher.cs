@@ -23,7 +23,7 @@ public sealed class SerilogPropertyPusher : IPropertyPusher
         var list = new List<IDisposable>();
 
         // 2. 处理属性
-        foreach (var prop in obj.GetType().GetProperties())
+        foreach (var prop in obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
         {
             var key = prop.Name;
             var val = prop.GetValue(obj);

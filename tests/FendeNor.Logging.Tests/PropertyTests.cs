@@ -40,6 +40,12 @@ public class PropertyTests
         PropertyPusher.SetPusher(new SerilogPropertyPusher());
         Assert.Same(extra, pusher.Pushed);
         Assert.Null(EventSink.Property(_sink.Events[2], "OrderId"));
+
+        // A list has an indexer, which is not pushed; its other properties are, for that event only.
+        logger.WithExtra(new List<int> { 4 }).LogInformation("list");
+        logger.LogInformation("after list");
+        Assert.Equal("1", EventSink.Property(_sink.Events[3], "Count"));
+        Assert.Empty(_sink.Events[4].Properties.Keys.Intersect(["Count", "Capacity"]));
     }
 
     [Fact]
@@ -51,6 +57,10 @@ public class PropertyTests
 
         Assert.Equal(["XA", "XB", "XC"], _sink.Events[0].Properties.Keys.Order());
         Assert.Empty(_sink.Events[1].Properties);
+
+        using (SerilogContextExtensions.PushObject(new List<int> { 4 }, "L"))
+            _serilog.Information("list");
+        Assert.Equal("1", EventSink.Property(_sink.Events[2], "LCount"));
     }
 
     [Fact]
