@@ -20,7 +20,7 @@ public class RequestLoggingMiddleware
     private readonly ILogger<RequestLoggingMiddleware> _logger;
     private readonly RequestDelegate _next;
     private readonly RequestLoggingOptions _options;
-    private readonly Random _random = new();
+    private readonly Random _random = Random.Shared;
 
     public RequestLoggingMiddleware(
         RequestDelegate next,
@@ -172,11 +172,12 @@ public class RequestLoggingMiddleware
         if (maxLength <= 0)
             return await reader.ReadToEndAsync();
 
-        var buffer = new char[maxLength];
-        var charsRead = await reader.ReadBlockAsync(buffer, 0, maxLength);
-        var content = new string(buffer, 0, charsRead);
+        // One character more than kept tells, without a synchronous read, whether more remain.
+        var buffer = new char[maxLength + 1];
+        var charsRead = await reader.ReadBlockAsync(buffer, 0, maxLength + 1);
+        var content = new string(buffer, 0, Math.Min(charsRead, maxLength));
 
-        if (charsRead == maxLength && !reader.EndOfStream)
+        if (charsRead > maxLength)
             content += " ...[truncated]";
 
         return content;

@@ -22,7 +22,8 @@ public sealed class ExampleRun : IDisposable
             ["FendenorLogging__ServiceName"] = "svc",
             ["FendenorLogging__LogDirectory"] = LogDirectory,
             ["FendenorLogging__InternalLog"] = "true",
-            ["FendenorLogging__RequestLogging__GetRequestSamplingRate"] = "0"
+            ["FendenorLogging__RequestLogging__GetRequestSamplingRate"] = "0",
+            ["FendenorLogging__RequestLogging__MaxRequestBodyLogLength"] = "1024"
         });
         Client.BaseAddress = new Uri(App.Url);
     }
@@ -88,6 +89,10 @@ public class ExampleTests : IClassFixture<ExampleRun>
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "topsecret");
         var response = await _run.Client.SendAsync(request);
         Assert.Equal("ping-body", await response.Content.ReadAsStringAsync());
+        // A body longer than the max length is cut in the log without a synchronous read.
+        var longBody = new string('a', 1500);
+        response = await _run.Client.PostAsync("/echo", new StringContent(longBody));
+        Assert.Equal(longBody, await response.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.InternalServerError, (await _run.Client.GetAsync("/fail")).StatusCode);
 
         var log = _run.WaitForLog("General", "Request GET /fail");
