@@ -47,7 +47,7 @@ internal class SerilogBootstrapper
         if (options.InternalLog)
         {
             var file = File.AppendText("serilog-self.log");
-            SelfLog.Enable(file);
+            SelfLog.Enable(TextWriter.Synchronized(file));
         }
 
         var loggerConfig = new LoggerConfiguration()
