@@ -140,7 +140,7 @@ internal class SerilogBootstrapper
                     t.AddAspNetCoreInstrumentation()
                         .AddHttpClientInstrumentation()
                         // 注册RabbitMQ活动源
-                        .AddSource("fendenor.rabbitmq")
+                        .AddSource(RabbitMqActivitySource.Instance.Name)
                         .AddOtlpExporter(o => { ConfigureOtlpExporter(o, options); });
 
                     t.AddConsoleExporterIf(options.EnableConsole);
@@ -193,19 +193,18 @@ internal class SerilogBootstrapper
     /// </summary>
     private static string GetDeploymentEnvironment(IConfiguration config, IHostEnvironment? env = null)
     {
-        var env1 = config["Deployment:Environment:Name"];
-        if (!string.IsNullOrWhiteSpace(env1))
-            return env1;
+        var environmentName = config["Deployment:Environment:Name"];
+        if (!string.IsNullOrWhiteSpace(environmentName))
+            return environmentName;
 
-        env1 = Environment.GetEnvironmentVariable("DEPLOYMENT_ENVIRONMENT_NAME");
-        if (!string.IsNullOrWhiteSpace(env1))
-            return env1;
+        environmentName = Environment.GetEnvironmentVariable("DEPLOYMENT_ENVIRONMENT_NAME");
+        if (!string.IsNullOrWhiteSpace(environmentName))
+            return environmentName;
 
         // 备用：标准的 ASP.NET Core/dotnet 环境变量
-        env1 = env?.EnvironmentName
+        return env?.EnvironmentName
                ?? Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")
                ?? Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT")
                ?? "Unknown";
-        return env1;
     }
 }
