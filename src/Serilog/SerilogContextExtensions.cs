@@ -16,14 +16,14 @@ public static class SerilogContextExtensions
         if (obj == null)
             return NoopDisposable.Instance;
 
-        // 1. 基本类型 / 字符串等简单类型：不推送
+        // 基本类型 / 字符串等简单类型：不推送
         if (IsSimpleType(obj.GetType()))
             return NoopDisposable.Instance;
 
 
         var list = new List<IDisposable>();
 
-        // 2. 处理属性
+        // 处理属性
         foreach (var prop in obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
         {
             var key = prefix == null ? prop.Name : prefix + prop.Name;

@@ -22,12 +22,11 @@ public sealed class SerilogPropertyPusher : IPropertyPusher
 
         var list = new List<IDisposable>();
 
-        // 2. 处理属性
+        // 处理属性
         foreach (var prop in obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
         {
-            var key = prop.Name;
             var val = prop.GetValue(obj);
-            list.Add(LogContext.PushProperty(key, val, true));
+            list.Add(LogContext.PushProperty(prop.Name, val, true));
         }
 
         return new CompositeDisposable(list);
