@@ -20,7 +20,6 @@ public class RequestLoggingMiddleware
     private readonly ILogger<RequestLoggingMiddleware> _logger;
     private readonly RequestDelegate _next;
     private readonly RequestLoggingOptions _options;
-    private readonly Random _random = Random.Shared;
 
     public RequestLoggingMiddleware(
         RequestDelegate next,
@@ -57,7 +56,7 @@ public class RequestLoggingMiddleware
         // The rest is kept at GetRequestSamplingRate; with 0.1, about 1 in 10.
         var logRequest = (isPost && _options.LogPostRequestsAll)
                          || (!isGet && !isPost)
-                         || _random.NextDouble() < _options.GetRequestSamplingRate;
+                         || Random.Shared.NextDouble() < _options.GetRequestSamplingRate;
 
         string? requestBody = "-";
         string? responseText = "-";
